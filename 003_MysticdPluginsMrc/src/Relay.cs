@@ -13,12 +13,22 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
-using Mysticd.Abstractions;
 
 namespace Mysticd.Plugins.Mrc;
 
 /// <summary>Endpoint and certificate source on which the MRC relay listens.</summary>
-public sealed record RelayListener(IPEndPoint Endpoint, CertificateSource Certificate);
+public sealed record RelayListener(IPEndPoint Endpoint, CertificateSource? Certificate);
+
+/// <summary>
+/// Loads the PEM certificate and key once, when the listener is set up, so a bad file fails there
+/// rather than in each handshake; Get gives the certificate SslStream serves.
+/// </summary>
+public sealed class CertificateSource(string certificatePath, string keyPath)
+{
+    private readonly X509Certificate2 certificate = X509Certificate2.CreateFromPemFile(certificatePath, keyPath);
+
+    public X509Certificate2 Get() => certificate;
+}
 
 /// <summary>Pure MRC 1.2.9/1.3 switching host; connection handling lives in the network owner.</summary>
 public sealed partial class RelayHost(Action<string> log)

@@ -1,11 +1,11 @@
 /*
  * Accepts TCP connections on one or more listeners, optionally wrapping each in TLS, and hands
  * every admitted socket to a RelayHost that decides what to route. Each connection gets a reader
- * task that splits incoming bytes into line frames and feeds them to the host, and a writer task
+ * task that feeds incoming bytes to the host, which frames them into lines, and a writer task
  * that drains the peer's output queue whenever Pump signals it. A 250 ms tick lets the host do
  * timed work and pumps output again. One lock, gate, guards the host, peer queues, decoders and
  * the connection table; only the accept and handshake-failure totals use Interlocked instead. On
- * stop, listeners close and queued output is written with a per-packet deadline.
+ * stop, listeners close and each connection's queued output is written with a deadline.
  */
 using System.Diagnostics;
 using System.IO;
@@ -263,8 +263,7 @@ public sealed class TcpRelayServer
 
     private async Task ReadAsync(Connection connection)
     {
-        FrameDecoder decoder = new();
-        // A frame split across reads is held in the decoder until its line ending arrives.
+        // A greeting or frame split across reads is held by the host until it is complete.
         byte[] bytes = new byte[2048];
         try
         {
@@ -275,17 +274,12 @@ public sealed class TcpRelayServer
                     connection.Closing.Token);
                 // Zero bytes means the remote side closed its end.
                 if (count == 0) break;
-                List<string> packets;
-                lock (gate) packets = decoder.Feed(bytes.AsSpan(0, count));
-                foreach (var packet in packets)
+                lock (gate)
                 {
-                    lock (gate)
-                    {
-                        host.Receive(connection.Peer, packet, Now());
-                        // Pumping after each packet wakes the writers of any peers the host queued
-                        // output for.
-                        Pump();
-                    }
+                    host.Read(connection.Peer, bytes.AsSpan(0, count), Now());
+                    // Pumping after each read wakes the writers of any peers the host queued
+                    // output for.
+                    Pump();
                 }
             }
         }
@@ -306,7 +300,7 @@ public sealed class TcpRelayServer
         {
             // However the loop ended, the host learns the peer left before the socket closes;
             // closing also cancels the writer via Closing.
-            lock (gate) host.Disconnect(connection.Peer, Now());
+            lock (gate) host.Drop(connection.Peer);
             connection.Close();
         }
     }
@@ -330,7 +324,8 @@ public sealed class TcpRelayServer
                         if (connection.Peer.Closed) break;
                         packet = connection.Peer.Output.Count == 0
                             ? null
-                            : connection.Peer.Output.Dequeue();
+                            : connection.Peer.Output.ToArray();
+                        connection.Peer.Output.Clear();
                     }
 
                     if (packet is null) break;
@@ -399,9 +394,12 @@ public sealed class TcpRelayServer
         List<(Connection Connection, byte[] Packet)> final = [];
         lock (gate)
         {
+            // Every connection is listed, so the loop below also closes those with nothing queued.
             foreach (var connection in connections.Values)
-            while (connection.Peer.Output.Count > 0)
-                    final.Add((connection, connection.Peer.Output.Dequeue()));
+            {
+                final.Add((connection, connection.Peer.Output.ToArray()));
+                connection.Peer.Output.Clear();
+            }
             connections.Clear();
         }
 
