@@ -51,7 +51,7 @@ sealed class LineClient(Stream stream) : IDisposable
     public void Dispose() => stream.Dispose();
 }
 
-/// <summary>The built mysticd program run as a user runs it, in its own folder.</summary>
+/// <summary>The built mysticd program run as its own process, as a user runs it.</summary>
 sealed class Daemon : IDisposable
 {
     private readonly Process process;
