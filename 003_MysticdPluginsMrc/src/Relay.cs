@@ -316,8 +316,9 @@ public sealed partial class RelayHost(Action<string> log)
         if (!Identity().IsMatch(nick) || Reserved.Contains(nick.ToUpperInvariant())) return null;
         var key = nick.ToLowerInvariant();
         users.TryGetValue(key, out var existing);
-        // The total and per-peer limits apply only when a new user would be created.
-        if (existing is null && (users.Count >= MaxUsers || users.Values.Count(u => ReferenceEquals(u.Owner, peer)) >= MaxUsersPerPeer)) { Reply(peer, nick, "Host user limit reached."); return null; }
+        // The total and per-peer limits apply only when a new user would be created, including a
+        // modern peer's renamed one.
+        if ((existing is null || peer.Modern && !ReferenceEquals(existing.Owner, peer)) && (users.Count >= MaxUsers || users.Values.Count(u => ReferenceEquals(u.Owner, peer)) >= MaxUsersPerPeer)) { Reply(peer, nick, "Host user limit reached."); return null; }
         if (existing is not null && !ReferenceEquals(existing.Owner, peer))
         {
             if (!peer.Modern) { Reply(peer, nick, "Nickname already in use; choose another name."); return null; }

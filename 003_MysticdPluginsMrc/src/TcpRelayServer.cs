@@ -171,6 +171,12 @@ public sealed class TcpRelayServer
         catch (OperationCanceledException) when (stop.IsCancellationRequested)
         {
         }
+        catch (Exception error)
+        {
+            // A bind failure faults Started, so a caller awaiting it is not left waiting.
+            Started.TrySetException(error);
+            throw;
+        }
         finally
         {
             // Runs even when a bind fails partway, stopping only the listeners already bound.

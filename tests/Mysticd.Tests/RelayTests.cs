@@ -139,6 +139,12 @@ public class RelayTests
         Send(host, legacy, "Server~x~lobby~~~lobby~spoof~");
         Send(host, legacy, "ALL~x~lobby~~~lobby~spoof~");
         Assert.Equal(2, host.UserCount);
+        // A rename makes a new user, so it counts against the per-peer limit like any other.
+        Send(host, owner, "Carol~x~lobby~~~lobby~hi~");
+        for (var i = 1; i < RelayHost.MaxUsersPerPeer; i++) Send(host, modern, $"m{i}~x~r{i}~~~r{i}~hi~");
+        Taken(modern);
+        Send(host, modern, "carol~x~lobby~~~lobby~me~");
+        Assert.Equal(["SERVER~~~carol~~~Host user limit reached.~"], Taken(modern));
     }
 
     [Fact]

@@ -83,5 +83,10 @@ public class SettingsTests
             $"[server]\nHost=127.0.0.1\nPort={((IPEndPoint)taken.LocalEndpoint).Port}\n[metrics]\nEnabled=true\nHost=127.0.0.1\nServerPort={Support.FreePort()}\n");
         var context = new PluginContext(folder, new Dictionary<string, string>(), new FileLog(null, null, null));
         await Assert.ThrowsAsync<SocketException>(() => new MrcServerPlugin().RunAsync(context, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
+        // The failure also reaches a caller waiting for the relay to start.
+        var server = new TcpRelayServer(context.Log);
+        var running = server.RunAsync((IPEndPoint)taken.LocalEndpoint, CancellationToken.None);
+        await Assert.ThrowsAsync<SocketException>(() => server.Started.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAsync<SocketException>(() => running);
     }
 }
