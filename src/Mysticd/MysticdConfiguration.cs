@@ -85,10 +85,10 @@ public sealed class PluginSupervisor
 		foreach (IMysticdPlugin plugin in plugins)
 		{
 			known.Add(plugin.Name.ToLowerInvariant());
-			if (plugin.PluginContractVersion != 1)
+			if (plugin.PluginContractVersion != IMysticdPlugin.ContractVersion)
 			{
 				coreLog.Write("Plugin " + plugin.Name + " uses contract "
-							  + plugin.PluginContractVersion + ", expected " + 1 + "; skipped");
+							  + plugin.PluginContractVersion + ", expected " + IMysticdPlugin.ContractVersion + "; skipped");
 				continue;
 			}
 			if (!configuration.IsEnabled(plugin.Name))

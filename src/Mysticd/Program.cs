@@ -8,7 +8,7 @@ using Mysticd;
 using Mysticd.Plugins.Mrc;
 using System.Runtime.InteropServices;
 
-string? config = "mysticd.ini";
+string config = "mysticd.ini";
 for (int i = 0; i < args.Length; i++)
 {
 	// Any other argument, including --config with no value after it, falls through to the usage
