@@ -190,7 +190,7 @@ public sealed partial class RelayHost(Action<string> log)
         var nick = fields[0]; var fromRoom = fields[2]; var target = fields[3]; var sequence = fields[4]; var toRoom = fields[5]; var body = fields[6];
         // Oversized or malformed lines are discarded before the token charge, so they cost
         // nothing.
-        if (body.Length > 280 || new[] { nick, fromRoom, target, toRoom }.Any(x => x.Length > 30)) return;
+        if (body.Length > Wire.MaxBody || new[] { nick, fromRoom, target, toRoom }.Any(x => x.Length > 30)) return;
         if (nick.Equals("SERVER", StringComparison.OrdinalIgnoreCase)) return;
         // Example: 10 tokens and 0.5 units elapsed give 20, then one is spent; falling below zero
         // drops the peer.
@@ -248,13 +248,13 @@ public sealed partial class RelayHost(Action<string> log)
             return;
         }
         if (!users.TryGetValue(target.ToLowerInvariant(), out var destination)) { Reply(peer, nick, "User is not online."); return; }
-        var targets2 = new HashSet<RelayPeer> { peer, destination.Owner };
+        var recipients = new HashSet<RelayPeer> { peer, destination.Owner };
         // Only a CTCP body with both rooms set to ctcp_echo_channel keeps that room; other private
         // messages carry the sender's room and an empty to-room.
         var echo = fromRoom == "ctcp_echo_channel" && toRoom == "ctcp_echo_channel" && (body.StartsWith("[CTCP]", StringComparison.Ordinal) || body.StartsWith("[CTCP-REPLY]", StringComparison.Ordinal));
         var response = Wire.Packet(nick, peer.Site!, echo ? "ctcp_echo_channel" : room, destination.Nick, sequence, echo ? "ctcp_echo_channel" : string.Empty, body);
         activity.Enqueue(now); ExpireActivity(now);
-        foreach (var item in targets2) { Queue(item, response); RoutedPackets++; }
+        foreach (var item in recipients) { Queue(item, response); RoutedPackets++; }
     }
 
     private void ServerCommand(RelayPeer peer, RelayUser user, string command, string body)
@@ -269,7 +269,7 @@ public sealed partial class RelayHost(Action<string> log)
                 var destination = fields[2].ToLowerInvariant();
                 // Predicts the destination roster with this nick added and refuses if it would
                 // exceed 280 bytes.
-                if (Wire.Encode(RosterBody(destination, nick)).Length > 280) { Reply(peer, nick, "Room user list is full."); break; }
+                if (Wire.Encode(RosterBody(destination, nick)).Length > Wire.MaxBody) { Reply(peer, nick, "Room user list is full."); break; }
                 users[nick.ToLowerInvariant()] = user with { Room = destination };
                 if (peer.Capabilities.Contains("USERROOM")) Reply(peer, nick, $"USERROOM:{destination}");
                 Reply(peer, nick, $"ROOMTOPIC:{destination}:{topics.GetValueOrDefault(destination, string.Empty)}", destination);
@@ -284,7 +284,7 @@ public sealed partial class RelayHost(Action<string> log)
                 // Expects "NEWTOPIC:room:text" where room is the sender's current room.
                 if (topicFields.Length != 3 || !topicFields[1].Equals(room, StringComparison.OrdinalIgnoreCase)) break;
                 var response = $"ROOMTOPIC:{room}:{topicFields[2]}";
-                if (Wire.Encode(response).Length > 280) break;
+                if (Wire.Encode(response).Length > Wire.MaxBody) break;
                 topics[room.ToLowerInvariant()] = topicFields[2];
                 foreach (var member in users.Values.ToList()) if (member.Room.Equals(room, StringComparison.OrdinalIgnoreCase)) Reply(member.Owner, member.Nick, response, room);
                 break;
@@ -333,16 +333,16 @@ public sealed partial class RelayHost(Action<string> log)
             }
             // All suffixes from 2 to 999 taken: the packet is dropped with no reply.
             if (alternate is null) return null;
-            if (Wire.Encode(RosterBody(room, alternate)).Length > 280) { Reply(peer, requested, "Room user list is full."); return null; }
+            if (Wire.Encode(RosterBody(room, alternate)).Length > Wire.MaxBody) { Reply(peer, requested, "Room user list is full."); return null; }
             peer.Aliases[requested.ToLowerInvariant()] = alternate;
-            var retry = new RelayUser(alternate, peer, room);
-            users[alternate.ToLowerInvariant()] = retry;
+            var renamed = new RelayUser(alternate, peer, room);
+            users[alternate.ToLowerInvariant()] = renamed;
             Reply(peer, requested, $"USERNICK:{alternate}");
-            return retry;
+            return renamed;
         }
         if (existing is null)
         {
-            if (Wire.Encode(RosterBody(room, nick)).Length > 280) { Reply(peer, nick, "Room user list is full."); return null; }
+            if (Wire.Encode(RosterBody(room, nick)).Length > Wire.MaxBody) { Reply(peer, nick, "Room user list is full."); return null; }
             existing = new RelayUser(nick, peer, room);
             users[key] = existing;
         }

@@ -15,7 +15,7 @@ public sealed class RelayPeer
         // Ordinal comparers make capability and alias lookups case-sensitive.
         Capabilities = new HashSet<string>(StringComparer.Ordinal);
         Aliases = new Dictionary<string, string>(StringComparer.Ordinal);
-        Tokens = 80;
+        Tokens = RelayHost.PacketBurst;
         TokenTime = created;
         Output = new List<byte>();
     }
