@@ -149,7 +149,7 @@ public sealed class TcpRelayServer
                 var listener = new TcpListener(definition.Endpoint);
                 listener.Server.SetSocketOption(
                     SocketOptionLevel.Socket,
-                    SocketOptionName.IpTimeToLive,
+                    SocketOptionName.ReuseAddress,
                     true);
                 // Backlog of 20 pending connections per listener.
                 listener.Start(20);
@@ -261,7 +261,7 @@ public sealed class TcpRelayServer
             Connection connection = new(socket, stream, peer, tls);
             connections[peer] = connection;
             // Both tasks start inside the lock, so the connection is in the table before either
-            // can reach Pump or Disconnect.
+            // can reach Pump or Drop.
             connection.Reader = ReadAsync(connection);
             connection.Writer = WriteAsync(connection);
         }
