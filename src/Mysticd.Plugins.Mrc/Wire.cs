@@ -58,7 +58,7 @@ public sealed class FrameDecoder
         for (int index = 0; index < pending.Count; index++)
         {
             byte value = pending[index];
-            if (value != (byte)'\r' && value != (byte)'\n') continue;
+            if (value != '\r' && value != '\n') continue;
             int length = index - start;
             // A 511-byte line is accepted; 512 bytes throws.
             if (length > Wire.MaxFrame) throw new ProtocolException("oversized frame");
